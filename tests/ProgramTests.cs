@@ -94,14 +94,15 @@ public class ProgramTests : IDisposable
     {
         using Process program = Start(Exe, "--desktop=" + Desktop, "--data=" + Data);
 
-        // Types the answer into the input box, then closes the information or warning box.
+        // Types the answer into the input box, then closes the information or warning box. Each
+        // box is given a second after it shows, or the keys may come before it takes them.
         Xdotool("search", "--sync", "--onlyvisible", "--name", "^Creare shortcut EMDoc$",
-            "mousemove", "--window", "%1", "20", "20", "type", answer);
+            "mousemove", "--window", "%1", "20", "20", "sleep", "1", "type", answer);
         Xdotool("key", "Return");
         Xdotool("search", "--sync", "--onlyvisible", "--name", "^EMDoc$",
-            "mousemove", "--window", "%1", "20", "20", "key", "Return");
+            "mousemove", "--window", "%1", "20", "20", "sleep", "1", "key", "Return");
 
-        program.WaitForExit();
+        Assert.True(program.WaitForExit(60000));
         Assert.Equal(exitCode, program.ExitCode);
         Assert.Equal(exitCode == 0, File.Exists(Shortcut));
     }
