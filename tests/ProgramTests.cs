@@ -121,7 +121,6 @@ public class ProgramTests : IDisposable
     [InlineData("data")]
     public void FolderThatIsAFileExitsWithOne(string folder)
     {
-        Directory.CreateDirectory(temp);
         File.WriteAllText(Path.Combine(temp, folder), string.Empty);
 
         Assert.Equal(1, RunSilent(Exe, "http://app.test/EMDoc"));
