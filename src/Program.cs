@@ -97,9 +97,11 @@ internal static class Program
             Directory.CreateDirectory(desktopDir);
 
             string shortcutPath = Path.Combine(desktopDir, ProductName + ".url");
+            // A line break inside the address is written percent-encoded, or it would start another
+            // line of the shortcut.
             string content =
                 "[InternetShortcut]\r\n" +
-                "URL=" + url + "\r\n" +
+                "URL=" + url.Replace("\r", "%0D").Replace("\n", "%0A") + "\r\n" +
                 "IconFile=" + iconPath + "\r\n" +
                 "IconIndex=0\r\n";
 

@@ -71,6 +71,8 @@ public class ProgramTests : IDisposable
     [InlineData(
         "ReferrerUrl=https://ref.test/EMDoc/x.aspx\r\nHostUrl=https://dl.test/f.exe?target=https%3A%2F%2Fapp.test%2FEMDoc%2F",
         "https://app.test/EMDoc/")]
+    // A line break inside the target value stays inside the URL line.
+    [InlineData("HostUrl=https://dl.test/f.exe?target=https%3A%2F%2Fapp.test%2F%0AIconFile%3Dx", "https://app.test/%0AIconFile=x")]
     // ReferrerUrl's application root: the path cut after /EMDoc, else the bare authority.
     [InlineData(
         "HostUrl=https://dl.test/EMDoc/f.exe\nReferrerUrl=https://ref.test:8443/emdoc/pagini/x.aspx?a=1",
