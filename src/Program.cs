@@ -270,8 +270,7 @@ internal static class Program
                 return string.Empty;
             }
             Uri uri = new Uri(downloadUrl);
-            System.Collections.Specialized.NameValueCollection query =
-                System.Web.HttpUtility.ParseQueryString(uri.Query);
+            NameValueCollection query = HttpUtility.ParseQueryString(uri.Query);
             // ParseQueryString already URL-decodes values. A missing target parameter yields
             // empty.
             return query["target"] ?? string.Empty;
