@@ -287,10 +287,10 @@ internal static class Program
         {
             Uri uri = new Uri(sourceUrl);
             string path = uri.AbsolutePath;
-            int appPath = path.IndexOf("/EMDoc/", StringComparison.OrdinalIgnoreCase);
-            if (appPath >= 0)
+            int appPathIndex = path.IndexOf("/EMDoc/", StringComparison.OrdinalIgnoreCase);
+            if (appPathIndex >= 0)
             {
-                path = path.Substring(0, appPath + "/EMDoc".Length);
+                path = path.Substring(0, appPathIndex + "/EMDoc".Length);
             }
             else
             {
