@@ -44,10 +44,19 @@ public class ProgramTests : IDisposable
         return program.ExitCode;
     }
 
+    // A search fails when a window closes as it is read (BadWindow), so xdotool is run again.
     private static void Xdotool(params string[] args)
     {
-        using Process xdotool = Process.Start("xdotool", args);
-        Assert.True(xdotool.WaitForExit(60000), "xdotool " + string.Join(" ", args));
+        for (int run = 1; ; run++)
+        {
+            using Process xdotool = Process.Start("xdotool", args);
+            Assert.True(xdotool.WaitForExit(60000), "xdotool " + string.Join(" ", args));
+            if (xdotool.ExitCode == 0 || run == 5)
+            {
+                Assert.Equal(0, xdotool.ExitCode);
+                return;
+            }
+        }
     }
 
     [Theory]
